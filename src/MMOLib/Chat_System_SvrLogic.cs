@@ -30,6 +30,8 @@ namespace ChatServer
             connectedTable = new Dictionary<int, ConnectedUser>();
 
             channels = new Dictionary<string, ChatChannel>();
+
+            SendCallback.BeforeCallback = ChatBeforeCallback;
         }
 
         #region 消息头前后处理
