@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Common.ClassLib;
 
@@ -29,10 +30,11 @@ namespace Network
             listener = new TcpListener(IPAddress.Parse(server._szAddress), server._nPort);
             listener.Start();
             Log.Info("{0} listens on {1}:{2}", server._szName, server._szAddress, server._nPort);
-            Accept();
+            // On the thread pool, away from any caller's synchronization context.
+            Task.Run(Accept);
         }
 
-        private async void Accept()
+        private async Task Accept()
         {
             while (true)
             {
