@@ -131,6 +131,7 @@ namespace ChatServer
                 {
                     connectedTable.Remove(session);
                 }
+                registeredTable[userId] = 0;
             }
         }
 
@@ -213,7 +214,7 @@ namespace ChatServer
             }
         }
 
-        private void Chat(string name, int userid, string message)
+        private void Chat(int sender, string name, int userid, string message)
         {
             if (!channels.ContainsKey(name))
                 return;
@@ -230,7 +231,7 @@ namespace ChatServer
                 }
 
                 int session = registeredTable[userid];
-                if (!connectedTable.ContainsKey(session))
+                if (session != sender || !connectedTable.ContainsKey(session))
                 {
                     return;
                 }
@@ -300,7 +301,7 @@ namespace ChatServer
         public void OnSendChat(string Name, int UserId, string Msg, int sessionID)
         {
             Log.Info("Session {0} SendChat:{1}, Message:{2}", sessionID, UserId, Msg);
-            Chat(Name, UserId, Msg);
+            Chat(sessionID, Name, UserId, Msg);
         }
         #endregion
         #endregion

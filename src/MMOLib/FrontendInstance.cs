@@ -13,6 +13,8 @@ namespace Network
     // The TCP front end: every message, both ways, is a 4-byte little-endian length, then the body.
     public abstract class FrontendInstance<T> : CoreInstance<T> where T : new()
     {
+        private const int MaxBody = 65536;
+
         private ServerObject server;
 
         private TcpListener listener;
@@ -70,6 +72,10 @@ namespace Network
                 while (true)
                 {
                     await stream.ReadExactlyAsync(length);
+                    if (BinaryPrimitives.ReadInt32LittleEndian(length) > MaxBody)
+                    {
+                        break;
+                    }
                     byte[] body = new byte[BinaryPrimitives.ReadInt32LittleEndian(length)];
                     await stream.ReadExactlyAsync(body);
                     lock (sessions)
@@ -111,7 +117,8 @@ namespace Network
                     body.CopyTo(frame, 4);
                     try
                     {
-                        stream.Write(frame);
+                        // Queued in order on the socket: a client that reads no more holds up no other.
+                        stream.WriteAsync(frame);
                     }
                     catch (IOException)
                     {

@@ -31,7 +31,7 @@ namespace MMOLib.Tests
 
         class Client : IDisposable
         {
-            TcpClient tcp = new TcpClient { NoDelay = true, ReceiveTimeout = 5000 };
+            TcpClient tcp = new TcpClient { NoDelay = true, ReceiveTimeout = 5000, SendTimeout = 5000 };
             BinaryReader reader;
 
             public Client(int port = Port)
@@ -113,11 +113,13 @@ namespace MMOLib.Tests
         [Fact]
         public void BadMessageClosesItsConnection()
         {
-            using Client unknown = new Client(), cutShort = new Client();
+            using Client unknown = new Client(), cutShort = new Client(), tooLong = new Client();
             unknown.SendBody([1, 2, 3, 4]);
             cutShort.Send(Join, "bad", 10);
+            tooLong.Send(Register, 10, new string('x', 65536));
             Assert.True(unknown.Closed());
             Assert.True(cutShort.Closed());
+            Assert.True(tooLong.Closed());
             Member(10, "Good", "good").Dispose();
         }
 
@@ -135,8 +137,15 @@ namespace MMOLib.Tests
             using Client alice = Member(30, "Alice", "chat"), bob = Member(31, "Bob", "chat"), carol = Member(32, "Carol", "other");
             alice.Send(Chat, "chat", 30, "hello {0}");
             Assert.Equal("ChatMessage(chat, Alice, hello {0})", bob.Read());
-            NothingReceived(alice);
+            carol.Send(Chat, "chat", 30, "not from Alice");
             NothingReceived(carol);
+            NothingReceived(bob);
+            // Bob reads no more: his full buffers must not hold up the others.
+            for (int i = 0; i < 400; i++)
+            {
+                alice.Send(Chat, "chat", 30, new string('x', 60000));
+            }
+            NothingReceived(alice);
         }
 
         [Fact]
@@ -179,7 +188,8 @@ namespace MMOLib.Tests
             using Client alice = Member(70, "Alice", "close"), bob = Member(71, "Bob", "close");
             Member(72, "Carol", "close").Dispose();
             System.Threading.Thread.Sleep(100);
-            alice.Send(Chat, "close", 72, "from a closed connection");
+            using Client carol = new Client();
+            Assert.Equal("JoinChannelResult(close, 0)", carol.JoinChannel("close", 72, "Carol"));
             alice.Send(Chat, "close", 70, "still here");
             Assert.Equal("ChatMessage(close, Alice, still here)", bob.Read());
         }
