@@ -239,7 +239,7 @@ namespace ChatServer
                 ConnectedUser connectedUser = connectedTable[session];
                 if (connectedUser.JoinedChannels.Contains(name))
                 {
-                    channels[name].Chat((IConnectionObject)connectedUser, connectedUser.Nickname, message);
+                    channels[name].Chat(connectedUser, connectedUser.Nickname, message);
                 }
             }
         }
@@ -258,7 +258,7 @@ namespace ChatServer
 
         protected override bool ReceiveRequest(byte[] array, short session)
         {
-            return ChatProtocolServer.ChatRequest.ReceiveRequest.Parse((IReceiveRequest)this, array, session);
+            return ChatProtocolServer.ChatRequest.ReceiveRequest.Parse(this, array, session);
         }
 
         #endregion
