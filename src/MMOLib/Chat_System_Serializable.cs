@@ -1,5 +1,4 @@
 using System;
-using Common.ClassLib;
 using VirtualWorld;
 
 namespace Common.ClassLib

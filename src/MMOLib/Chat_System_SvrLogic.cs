@@ -5,7 +5,6 @@ using VirtualWorld;
 using Network;
 using System.Reflection;
 using Common.ClassLib;
-using ChatServer;
 using ChatProtocolServer.ChatRequest;
 using ChatProtocolServer.ChatCallback;
 
