@@ -115,14 +115,9 @@ namespace Network
                     byte[] frame = new byte[4 + body.Length];
                     BinaryPrimitives.WriteInt32LittleEndian(frame, body.Length);
                     body.CopyTo(frame, 4);
-                    try
-                    {
-                        // Queued in order on the socket: a client that reads no more holds up no other.
-                        stream.WriteAsync(frame);
-                    }
-                    catch (IOException)
-                    {
-                    }
+                    // Queued in order on the socket: a client that reads no more holds up no other.
+                    // A failed send ends in its task and the read side closes the session.
+                    stream.WriteAsync(frame);
                 }
             }
         }
